@@ -6,6 +6,7 @@ using Belravel.MeltaNor.Core.Imaging;
 using PixelFormat = Belravel.MeltaNor.Core.Graphics.PixelFormat;
 using TextureWrapMode = Belravel.MeltaNor.Core.Graphics.TextureWrapMode;
 using CullFaceMode = Belravel.MeltaNor.Core.Graphics.CullFaceMode;
+using Buffer = System.Buffer;
 
 namespace PsmPc;
 
@@ -397,26 +398,26 @@ internal static class Gfx
                 2
             ),
             PixelFormat.LuminanceAlpha => (
-                GLEnum.LuminanceAlpha,
-                GLEnum.LuminanceAlpha,
+                (GLEnum)0x190A,
+                (GLEnum)0x190A,
                 GLEnum.UnsignedByte,
                 2
             ),
             PixelFormat.LuminanceAlphaH => (
                 (GLEnum)0x881F,
-                GLEnum.LuminanceAlpha,
+                (GLEnum)0x190A,
                 GLEnum.HalfFloat,
                 4
             ),
             PixelFormat.Luminance => (
-                GLEnum.Luminance,
-                GLEnum.Luminance,
+                (GLEnum)0x1909,
+                (GLEnum)0x1909,
                 GLEnum.UnsignedByte,
                 1
             ),
             PixelFormat.LuminanceH => (
                 (GLEnum)0x881E,
-                GLEnum.Luminance,
+                (GLEnum)0x1909,
                 GLEnum.HalfFloat,
                 2
             ),

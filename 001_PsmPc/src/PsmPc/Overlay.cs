@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Silk.NET.OpenGL;
-using Imaging = Belravel.MeltaNor.Core.Imaging;
+using CoreImaging = Belravel.MeltaNor.Core.Imaging;
 
 namespace PsmPc;
 
@@ -28,7 +28,7 @@ public static class Overlay
         if (font != null) return font;
         string p = Platform.MapPath("/Application/assets/fonts/Munro.ttf");
         // A failed load leaves font null, so loading is retried on the next call.
-        try { font = File.Exists(p) ? FontObj.Load(p, "Munro", 20, Imaging.FontStyle.Regular) : FontObj.Load(FontObj.SystemFontPath(Imaging.FontStyle.Regular), "System", 18, Imaging.FontStyle.Regular); }
+        try { font = File.Exists(p) ? FontObj.Load(p, "Munro", 20, CoreImaging.FontStyle.Regular) : FontObj.Load(FontObj.SystemFontPath(CoreImaging.FontStyle.Regular), "System", 18, CoreImaging.FontStyle.Regular); }
         catch { }
         return font;
     }
@@ -43,7 +43,7 @@ public static class Overlay
         for (int i = 0; i < s.Length; i++) adv += f.Advance(s[i], i + 1 < s.Length ? s[i + 1] : 0);
         // 2 pixels each side leave room for the 1-pixel outline.
         int w = (int)Math.Ceiling(adv) + 4, h = f.Ascent + f.Descent + 4;
-        var img = new ImageObj { W = w, H = h, Mode = Imaging.ImageMode.Rgba, Pixels = new byte[w * h * 4] };
+        var img = new ImageObj { W = w, H = h, Mode = CoreImaging.ImageMode.Rgba, Pixels = new byte[w * h * 4] };
         // Black at the 8 neighbouring offsets, then white on top, makes the outline.
         for (int oy = -1; oy <= 1; oy++)
             for (int ox = -1; ox <= 1; ox++)

@@ -116,6 +116,13 @@ sealed class FontObj
         int a, b, c, d; StbTrueType.stbtt_GetCodepointBitmapBox(Info, cp, Scale, Scale, &a, &b, &c, &d);
         x0 = a; y0 = b; x1 = c; y1 = d;
     }
+    /// <summary>The glyph's coverage bitmap, w by h bytes, for the box Box gives.</summary>
+    public unsafe byte[] Render(int cp, int w, int h)
+    {
+        var m = new byte[w * h];
+        fixed (byte* p = m) StbTrueType.stbtt_MakeCodepointBitmap(Info, p, w, h, w, Scale, Scale, cp);
+        return m;
+    }
     public static string SystemFontPath(Belravel.MeltaNor.Core.Imaging.FontStyle style)
     {
         var dir = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Fonts);

@@ -1,0 +1,4 @@
+namespace Belravel.MeltaNor.Core.Device
+{
+    public struct CameraSize { public int Width, Height; }
+}
