@@ -84,4 +84,14 @@ public class RulesTests
         Assert.Null(t.Release(h));
         Assert.NotEqual(h, t.Add(o));
     }
+
+    [Fact]
+    public void RebindSwapsOrPadsTheNamedEntryIntoPlace()
+    {
+        var l = new List<string> { "A", "B", "C" };
+        Gfx.Rebind(l, 0, "C", x => x, n => n + "!");
+        Assert.Equal(["C", "B", "A"], l);
+        Gfx.Rebind(l, 4, "D", x => x, n => n + "!");
+        Assert.Equal(["C", "B", "A", null, "D!"], l);
+    }
 }
