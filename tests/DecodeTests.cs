@@ -6,7 +6,7 @@ namespace PsmPc.Tests;
 
 public class DecodeTests
 {
-    static byte[] Wav(int format, int bits, byte[] data, bool withData = true)
+    internal static byte[] Wav(int format, int bits, byte[] data, bool withData = true)
     {
         var ms = new MemoryStream();
         var w = new BinaryWriter(ms);

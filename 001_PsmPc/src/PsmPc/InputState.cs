@@ -251,7 +251,8 @@ public static class InputState
             if (touched && !scriptedTouchActive) { pressedThisFrame = true; mouseDown = true; }
             if (!touched && scriptedTouchActive) { releasedThisFrame = true; mouseDown = false; }
             scriptedTouchActive = touched;
-            scriptedX = sx; scriptedY = sy;
+            // The release keeps the last touched position, which FillTouch reports with Up.
+            if (touched) { scriptedX = sx; scriptedY = sy; }
         }
 
         // A tap pressed and released within one latch still reports Down, then Move, then Up over

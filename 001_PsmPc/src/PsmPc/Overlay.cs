@@ -39,8 +39,7 @@ public static class Overlay
         if (cache.Count > 64) { foreach (var e in cache.Values) Platform.GL.DeleteTexture(e.tex); cache.Clear(); }
         // Tex 0 is returned without a font, and Draw skips that line.
         var f = Font(); if (f == null) return default;
-        float adv = 0;
-        for (int i = 0; i < s.Length; i++) adv += f.Advance(s[i], i + 1 < s.Length ? s[i + 1] : 0);
+        float adv = f.TextWidth(s);
         // 2 pixels each side leave room for the 1-pixel outline.
         int w = (int)Math.Ceiling(adv) + 4, h = f.Ascent + f.Descent + 4;
         var img = new ImageObj { W = w, H = h, Mode = CoreImaging.ImageMode.Rgba, Pixels = new byte[w * h * 4] };
@@ -55,7 +54,10 @@ public static class Overlay
         return cache[s] = (t, w, h);
     }
 
-    private static void Draw(ImageObj img, FontObj f, string s, int x, int y, int r, int g, int b)
+    /// <summary>
+    /// Also draws Image.DrawText's text, at a of alpha.
+    /// </summary>
+    internal static void Draw(ImageObj img, FontObj f, string s, int x, int y, int r, int g, int b, int a = 255)
     {
         float px = x; int py = y + f.Ascent;
         for (int i = 0; i < s.Length; i++)
@@ -68,7 +70,7 @@ public static class Overlay
                 byte[] m = f.Render(cp, w, h);
                 for (int yy = 0; yy < h; yy++)
                     for (int xx = 0; xx < w; xx++)
-                        if (m[yy * w + xx] > 96) img.Blend((int)Math.Round(px) + x0 + xx, py + y0 + yy, r, g, b, 255);
+                        if (m[yy * w + xx] > 96) img.Blend((int)Math.Round(px) + x0 + xx, py + y0 + yy, r, g, b, a);
             }
             // The next character, or 0 at the end, is passed so pairs can kern.
             px += f.Advance(cp, i + 1 < s.Length ? s[i + 1] : 0);

@@ -15,7 +15,8 @@ public static class Program
 		  --shot-every N     ... every N frames instead
 		  --window-shot      shoot the window instead of the screen
 		  --exit-after N     exit after N frames
-		  --script S         scripted input: "FRAME:ACTION[*HOLD];...", ACTION a button name or tap@X,Y
+		  --script S         scripted input: "FRAME:ACTION[*HOLD];...", ACTION a button name (CROSS)
+		                     or tap@X,Y, X and Y from -0.5 to 0.5 across the screen
 		""";
 
 	static readonly JsonSerializerOptions json = new() { IncludeFields = true, PropertyNameCaseInsensitive = true };

@@ -111,6 +111,13 @@ sealed class FontObj
         if (next > 0) w += StbTrueType.stbtt_GetCodepointKernAdvance(Info, cp, next) * Scale;
         return w;
     }
+    /// <summary>The advances of the string's characters, each kerned with the next.</summary>
+    public float TextWidth(string s)
+    {
+        float adv = 0;
+        for (int i = 0; i < s.Length; i++) adv += Advance(s[i], i + 1 < s.Length ? s[i + 1] : 0);
+        return adv;
+    }
     public unsafe void Box(int cp, out int x0, out int y0, out int x1, out int y1)
     {
         int a, b, c, d; StbTrueType.stbtt_GetCodepointBitmapBox(Info, cp, Scale, Scale, &a, &b, &c, &d);
