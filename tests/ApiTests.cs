@@ -91,6 +91,10 @@ public class ApiTests
         LauncherAudio.Configure(1, 1, 1, LauncherAudio.Devices()[0]);
         sp.Play();
         Assert.Equal(SoundStatus.Playing, sp.Status);
+        // A changed effect gain reaches the playing sound at once.
+        LauncherAudio.Configure(1, 1, 0.25f, LauncherAudio.Devices()[0]);
+        Silk.NET.OpenAL.AL.GetApi(true).GetSourceProperty(sp.P.Source, Silk.NET.OpenAL.SourceFloat.Gain, out float gain);
+        Assert.Equal(0.25f, gain);
         LauncherAudio.Configure(1, 1, 1, "default");
     }
 

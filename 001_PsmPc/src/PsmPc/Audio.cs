@@ -356,6 +356,8 @@ public static class Audio
     }
 
     internal static void SetProps(Player p) { lock (gate) ApplyProps(p); }
+    /// <summary>Every live player takes the changed music and effect gains.</summary>
+    internal static void SetAllProps() { lock (gate) foreach (Player p in live) ApplyProps(p); }
 
     internal static double Position(Player p)
     {
@@ -412,6 +414,7 @@ public static class LauncherAudio
         // Null counts as "default", so switching between them does not reopen.
         if ((o.AudioDevice ?? "default") != (device ?? "default")) { o.AudioDevice = device; Audio.Reopen(); }
         Audio.UpdateListener();
+        Audio.SetAllProps();
     }
     public static List<string> Devices() => Audio.ListDevices();
 }
