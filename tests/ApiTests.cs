@@ -123,4 +123,17 @@ public class ApiTests
         Assert.Equal((0.25f, -0.25f), (touches[6][0].X, touches[6][0].Y));
         Assert.Empty(touches[7]);
     }
+
+    [Fact]
+    public void PsmPathsMapUnderTheRootAndAMissingOneIsNamed()
+    {
+        using var w = TestWindow.Use();
+        string host = Path.Combine(TestWindow.Root, "Documents", "save.dat");
+        Assert.Equal(host, Platform.MapPath("Documents/save.dat"));
+        Assert.Equal(host, Platform.MapPath("/Documents/save.dat"));
+        Assert.Equal(host, Platform.MapPath(@"\Documents\save.dat"));
+        Assert.True(Directory.Exists(Path.Combine(TestWindow.Root, "Temp")));
+        var e = Assert.Throws<FileNotFoundException>(() => new Belravel.MeltaNor.Core.Graphics.Texture2D("/Application/none.png", false));
+        Assert.Contains("/Application/none.png", e.Message);
+    }
 }
