@@ -1,6 +1,5 @@
 // Stands in for a PSM app, which can't be had here: a small one that uses each job of the runtime once,
 // in the plainest way, looping as a PSM app does: SystemEvents.CheckEvents, update, draw, SwapBuffers.
-using System.Diagnostics;
 using Belravel.MeltaNor.Core.Audio;
 using Belravel.MeltaNor.Core.Environment;
 using Belravel.MeltaNor.Core.Graphics;
