@@ -54,6 +54,8 @@ public class InputTests
             Triggers = [new Trigger(0, 0), new Trigger(1, 0.8f)],
             Thumbsticks = [new Thumbstick(0, 0.7f, -0.3f)],
         };
+        // Another window on the display (the end-to-end test's) may have taken the focus, which mutes the keys.
+        typeof(Platform).GetProperty(nameof(Platform.Focused))!.SetValue(null, true);
         try
         {
             InputState.Attach(new Context(new Keys(Key.M, Key.Q), mouse, pad));

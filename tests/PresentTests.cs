@@ -50,6 +50,8 @@ public class PresentTests
         {
             o.IntegerScaling = false; o.Borders = "black"; o.Aspect = "original";
             Resize(960, 544);
+            // Gfx.Present binds the PSM vertex array back after the presenter's; called alone, the test does.
+            Platform.GL.BindVertexArray(Gfx.Vao);
         }
     }
 
