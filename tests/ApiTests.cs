@@ -88,6 +88,18 @@ public class ApiTests
         Assert.Equal(BgmStatus.Stopped, first.Status);
         Until(() => second.Status == BgmStatus.Stopped);
 
+        // Music that fails its background decode throws from one Update, then stops waiting.
+        using var bad = new Bgm(TestWindow.File("bad.mp3", new byte[1 << 20]));
+        using var badPlayer = bad.CreatePlayer();
+        badPlayer.Play();
+        var decode = badPlayer.P.Clip!.Pending!;
+        Assert.ThrowsAny<AggregateException>(() => decode.Wait(5000));
+        int thrown = 0;
+        for (int i = 0; i < 10; i++)
+            try { Audio.Update(); } catch (AggregateException) { thrown++; }
+        Assert.Equal(1, thrown);
+        Assert.Equal(BgmStatus.Stopped, badPlayer.Status);
+
         LauncherAudio.Configure(1, 1, 1, LauncherAudio.Devices()[0]);
         sp.Play();
         Assert.Equal(SoundStatus.Playing, sp.Status);

@@ -225,10 +225,11 @@ public static class Audio
     /// <summary>Moves a finished async decode into the Clip. Called from every path that reads Samples.</summary>
     private static void Resolve(Clip c)
     {
-        // Never blocks. A decode that threw rethrows from Result here.
+        // Never blocks. A decode that threw rethrows from Result here, once: Pending is cleared first.
         if (c.Pending == null || !c.Pending.IsCompleted) return;
-        var d = c.Pending.Result;
-        c.Samples = d.Samples; c.Channels = d.Channels; c.Rate = d.Rate; c.Pending = null;
+        var t = c.Pending; c.Pending = null;
+        var d = t.Result;
+        c.Samples = d.Samples; c.Channels = d.Channels; c.Rate = d.Rate;
         if (Platform.Verbose) Platform.Log($"bgm decoded: {c.Seconds:F1}s {c.Channels}ch {c.Rate}Hz");
     }
 
@@ -374,11 +375,16 @@ public static class Audio
     /// <summary>Start any player whose PlaySound waited on a background decode - call once a frame.</summary>
     public static void Update()
     {
-        // Resolve and StartLocked only run for players still flagged PlayPending.
+        // Resolve and StartLocked only run for players still flagged PlayPending. A player whose decode
+        // failed stops waiting.
         if (al == null) return;
         lock (gate)
             foreach (var p in live)
-                if (p.PlayPending && p.Clip != null) { Resolve(p.Clip); if (p.Clip.Samples != null) StartLocked(p); }
+                if (p.PlayPending && p.Clip != null)
+                {
+                    p.PlayPending = false; Resolve(p.Clip);
+                    if (p.Clip.Samples != null) StartLocked(p); else p.PlayPending = p.Clip.Pending != null;
+                }
     }
 }
 

@@ -899,7 +899,9 @@ internal static class Gfx
 
         Platform.Trace("cs:compile");
         uint vs = Compile(GLEnum.VertexShader, Cgx.ToDesktop(vsrc));
-        uint fs = Compile(GLEnum.FragmentShader, Cgx.ToDesktop(fsrc));
+        uint fs;
+        try { fs = Compile(GLEnum.FragmentShader, Cgx.ToDesktop(fsrc)); }
+        catch { gl.DeleteShader(vs); throw; }
         uint prog = gl.CreateProgram();
         gl.AttachShader(prog, vs);
         gl.AttachShader(prog, fs);
@@ -907,9 +909,15 @@ internal static class Gfx
         gl.LinkProgram(prog);
         gl.GetProgram(prog, ProgramPropertyARB.LinkStatus, out int ok);
         if (ok == 0)
+        {
+            string log = gl.GetProgramInfoLog(prog);
+            gl.DeleteProgram(prog);
+            gl.DeleteShader(vs);
+            gl.DeleteShader(fs);
             throw new InvalidOperationException(
-                "PSM shader link failed: " + gl.GetProgramInfoLog(prog)
+                "PSM shader link failed: " + log
             );
+        }
         // After linking, the program keeps working without the shader objects.
         gl.DetachShader(prog, vs);
         gl.DetachShader(prog, fs);
@@ -1024,9 +1032,13 @@ internal static class Gfx
         gl.GetShader(s, ShaderParameterName.CompileStatus, out int ok);
         // The exception carries the info log and the full translated source.
         if (ok == 0)
+        {
+            string log = gl.GetShaderInfoLog(s);
+            gl.DeleteShader(s);
             throw new InvalidOperationException(
-                $"PSM shader compile failed ({type}): {gl.GetShaderInfoLog(s)}\n{src}"
+                $"PSM shader compile failed ({type}): {log}\n{src}"
             );
+        }
         return s;
     }
 

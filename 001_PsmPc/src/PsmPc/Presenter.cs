@@ -63,9 +63,12 @@ internal static class Presenter
             }
         }
         blurTex = MakeTexture(BlurW, BlurH, null, true, false);
+        gl.GetInteger(GLEnum.FramebufferBinding, out int bound);
         blurFbo = gl.GenFramebuffer();
         gl.BindFramebuffer(GLEnum.Framebuffer, blurFbo);
         gl.FramebufferTexture2D(GLEnum.Framebuffer, GLEnum.ColorAttachment0, GLEnum.Texture2D, blurTex, 0);
+        // The caller's framebuffer is bound again, so a Quad that ran Init still draws into it.
+        gl.BindFramebuffer(GLEnum.Framebuffer, (uint)bound);
     }
 
     private static uint Link(string vs, string fs)
