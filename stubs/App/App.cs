@@ -76,9 +76,9 @@ public static class AppMain
             graphics.SetViewport(0, 0, 128, 128);
             graphics.SetClearColor(0, 0, 0, 1);
             graphics.Clear();
-            Draw(picture, 0, 0, 960, 544, 1, .5f, 1);
+            Draw(picture, 0, 0, Platform.ScreenWidth, Platform.ScreenHeight, 1, .5f, 1);
             graphics.SetFrameBuffer(null);
-            graphics.SetViewport(0, 0, 960, 544);
+            graphics.SetViewport(0, 0, Platform.ScreenWidth, Platform.ScreenHeight);
         }
 
         var sound = new Sound("/Application/assets/beep.wav");
@@ -128,7 +128,7 @@ public static class AppMain
         foreach (var touch in Touch.GetData(0))
         {
             if (touch.Status != TouchStatus.Down) continue;
-            float x = (touch.X + .5f) * 960, y = (touch.Y + .5f) * 544;
+            float x = (touch.X + .5f) * Platform.ScreenWidth, y = (touch.Y + .5f) * Platform.ScreenHeight;
             var hit = widgets.FirstOrDefault(t => t.Tap != null && Inside(t.Widget, x, y));
             if (hit.Tap != null) hit.Tap();
             else { spriteX = x - 16; spriteY = y - 16; }

@@ -364,12 +364,12 @@ public static class Audio
     {
         if (al == null || p.Source == 0) return 0;
         // Offset in seconds within the source's current buffer.
-        al.GetSourceProperty(p.Source, (SourceFloat)0x1024 /* AL_SEC_OFFSET */, out float s);
+        al.GetSourceProperty(p.Source, SourceFloat.SecOffset, out float s);
         return s;
     }
     internal static void Seek(Player p, double seconds)
     {
-        if (al != null && p.Source != 0) al.SetSourceProperty(p.Source, (SourceFloat)0x1024, (float)seconds);
+        if (al != null && p.Source != 0) al.SetSourceProperty(p.Source, SourceFloat.SecOffset, (float)seconds);
     }
 
     /// <summary>Start any player whose PlaySound waited on a background decode - call once a frame.</summary>

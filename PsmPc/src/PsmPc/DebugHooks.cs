@@ -107,7 +107,7 @@ public static class DebugHooks
     public static unsafe void SaveShot(string path)
     {
         // The screen target is read at a fixed 960x544.
-        int w = 960, h = 544;
+        int w = Platform.ScreenWidth, h = Platform.ScreenHeight;
         var px = new byte[w * h * 4];
         var gl = Platform.GL;
         gl.BindFramebuffer(FramebufferTarget.ReadFramebuffer, Gfx.ScreenFbo);

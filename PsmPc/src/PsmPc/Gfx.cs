@@ -68,8 +68,8 @@ internal static class Gfx
                 TextureTarget.Texture2D,
                 0,
                 (int)InternalFormat.Rgba8,
-                960,
-                544,
+                Platform.ScreenWidth,
+                Platform.ScreenHeight,
                 0,
                 Silk.NET.OpenGL.PixelFormat.Rgba,
                 PixelType.UnsignedByte,
@@ -93,8 +93,8 @@ internal static class Gfx
         gl.RenderbufferStorage(
             RenderbufferTarget.Renderbuffer,
             InternalFormat.Depth24Stencil8,
-            960,
-            544
+            Platform.ScreenWidth,
+            Platform.ScreenHeight
         );
         ScreenFbo = gl.GenFramebuffer();
         gl.BindFramebuffer(FramebufferTarget.Framebuffer, ScreenFbo);
@@ -136,8 +136,8 @@ internal static class Gfx
     /// </summary>
     public static int PresentX,
         PresentY,
-        PresentW = 960,
-        PresentH = 544;
+        PresentW = Platform.ScreenWidth,
+        PresentH = Platform.ScreenHeight;
     public static int LastFrameDraws;
 
     public static void Present()
@@ -271,9 +271,9 @@ internal static class Gfx
     {
         lastState = s;
         Toggle(EnableCap.ScissorTest, (s.Enable & EnableMode.ScissorTest) != 0);
-        // A CullFace mode of 0 keeps culling off even with the enable bit set. The switch below
+        // A CullFace mode of None keeps culling off even with the enable bit set. The switch below
         // sets no face for it either.
-        Toggle(EnableCap.CullFace, (s.Enable & EnableMode.CullFace) != 0 && s.CullFace.Mode != 0);
+        Toggle(EnableCap.CullFace, (s.Enable & EnableMode.CullFace) != 0 && s.CullFace.Mode != CullFaceMode.None);
         Toggle(EnableCap.Blend, (s.Enable & EnableMode.Blend) != 0);
         Toggle(EnableCap.DepthTest, (s.Enable & EnableMode.DepthTest) != 0);
         Toggle(EnableCap.PolygonOffsetFill, (s.Enable & EnableMode.PolygonOffsetFill) != 0);
@@ -297,7 +297,7 @@ internal static class Gfx
         gl.ClearColor(s.ClearColor.X, s.ClearColor.Y, s.ClearColor.Z, s.ClearColor.W);
         gl.ClearDepth(s.ClearDepth);
         gl.ClearStencil(s.ClearStencil);
-        // Mode 0 or an unlisted value leaves the previous glCullFace setting in place.
+        // Mode None or an unlisted value leaves the previous glCullFace setting in place.
         switch (s.CullFace.Mode)
         {
             case CullFaceMode.Front:
@@ -310,9 +310,9 @@ internal static class Gfx
                 gl.CullFace(GLEnum.FrontAndBack);
                 break;
         }
-        // A direction of 0 makes clockwise faces the front; any other value makes
+        // A direction of Cw makes clockwise faces the front; any other value makes
         // counter-clockwise faces the front.
-        gl.FrontFace((byte)s.CullFace.Direction == 0 ? GLEnum.CW : GLEnum.Ccw);
+        gl.FrontFace(s.CullFace.Direction == CullFaceDirection.Cw ? GLEnum.CW : GLEnum.Ccw);
         gl.BlendEquationSeparate(
             blendModes[(byte)s.BlendFuncRgb.Mode % 3],
             blendModes[(byte)s.BlendFuncAlpha.Mode % 3]
@@ -440,7 +440,7 @@ internal static class Gfx
 
     /// <summary>VertexFormat component count: the low byte of the value plus one,
     /// or 0 when the format is empty.</summary>
-    public static int FormatComps(VertexFormat f) => (int)f == 0 ? 0 : ((int)f & 0xff) + 1;
+    public static int FormatComps(VertexFormat f) => f == VertexFormat.None ? 0 : ((int)f & 0xff) + 1;
 
     /// <summary>PSM VertexFormat -> GL vertex attrib type. Type masks:
     /// FLOAT=0x100, HALF=0x200, SHORT=0x600, USHORT=0x700, BYTE=0x800,
@@ -1081,8 +1081,8 @@ internal static class Gfx
     )
     {
         CreateScreen();
-        // Format 0 defaults to Depth24Stencil8 for depth buffers and Rgba otherwise.
-        if ((int)format == 0)
+        // Format None defaults to Depth24Stencil8 for depth buffers and Rgba otherwise.
+        if (format == PixelFormat.None)
             format = type == PixelBufferType.DepthBuffer ? PixelFormat.Depth24Stencil8 : PixelFormat.Rgba;
         var pb = new PixelBufferObj
         {
@@ -1107,7 +1107,7 @@ internal static class Gfx
                 format switch
                 {
                     PixelFormat.Depth16 => InternalFormat.DepthComponent16,
-                    PixelFormat.Depth24 => (InternalFormat)0x81A6,
+                    PixelFormat.Depth24 => InternalFormat.DepthComponent24,
                     _ => InternalFormat.Depth24Stencil8,
                 };
             gl.RenderbufferStorage(
@@ -1194,11 +1194,11 @@ internal static class Gfx
         else
             min = minLin ? GLEnum.LinearMipmapNearest : GLEnum.NearestMipmapNearest;
         gl.TexParameter(target, TextureParameterName.TextureMinFilter, (int)min);
-        // A Mag byte of 0 is nearest; every other value is linear.
+        // Only a Nearest mag filter maps to GL nearest; every other value is linear.
         gl.TexParameter(
             target,
             TextureParameterName.TextureMagFilter,
-            (byte)f.Mag == 0 ? (int)GLEnum.Nearest : (int)GLEnum.Linear
+            f.Mag == TextureFilterMode.Nearest ? (int)GLEnum.Nearest : (int)GLEnum.Linear
         );
     }
 

@@ -225,8 +225,8 @@ public static class InputState
         injectFrames = 4;
         // Stored centred and normalised like TouchData: (480, 272) becomes (0, 0) and (0, 0)
         // becomes (-0.5, -0.5).
-        injectX = x / 960f - 0.5f;
-        injectY = y / 544f - 0.5f;
+        injectX = x / Platform.ScreenWidth - 0.5f;
+        injectY = y / Platform.ScreenHeight - 0.5f;
     }
 
     public static void Latch()
@@ -322,8 +322,8 @@ public static class InputState
                 if ((raw & GamePadButtons.Right) != 0) cursorX += speed;
                 if ((raw & GamePadButtons.Up)    != 0) cursorY -= speed;
                 if ((raw & GamePadButtons.Down)  != 0) cursorY += speed;
-                cursorX = Math.Clamp(cursorX, 0, 959);
-                cursorY = Math.Clamp(cursorY, 0, 543);
+                cursorX = Math.Clamp(cursorX, 0, Platform.ScreenWidth - 1);
+                cursorY = Math.Clamp(cursorY, 0, Platform.ScreenHeight - 1);
                 // A 12x12 box centred on the cursor.
                 PointerRect = new(cursorX - 6, cursorY - 6, 12, 12);
                 if (Pressed(raw, GamePadButtons.Cross)) InjectTap(cursorX, cursorY);
@@ -435,7 +435,7 @@ public static class InputState
                 float w0 = Math.Abs(d.X - p.X), h0 = Math.Abs(d.Y - p.Y);
                 // Only rectangles wider and taller than 2 px that overlap the 960x544 frame are
                 // kept.
-                if (w0 > 2 && h0 > 2 && x0 < 960 && y0 < 544 && x0 + w0 > 0 && y0 + h0 > 0)
+                if (w0 > 2 && h0 > 2 && x0 < Platform.ScreenWidth && y0 < Platform.ScreenHeight && x0 + w0 > 0 && y0 + h0 > 0)
                     res.Add((x0, y0, w0, h0));
             }
             return;

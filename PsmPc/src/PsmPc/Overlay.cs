@@ -99,7 +99,7 @@ public static class Overlay
 
         var gl = Platform.GL;
         gl.BindFramebuffer(GLEnum.Framebuffer, Gfx.ScreenFbo);
-        gl.Viewport(0, 0, 960, 544);
+        gl.Viewport(0, 0, Platform.ScreenWidth, Platform.ScreenHeight);
         gl.Disable(GLEnum.ScissorTest);
         gl.Disable(GLEnum.DepthTest);
         gl.Disable(GLEnum.StencilTest);
@@ -114,7 +114,7 @@ public static class Overlay
             var (t, w, h) = Text(line);
             if (t != 0)
             {
-                Presenter.Quad(t, 960 - w - 8, y, w, h, 960, 544, 0, 0, 1, 1);
+                Presenter.Quad(t, Platform.ScreenWidth - w - 8, y, w, h, Platform.ScreenWidth, Platform.ScreenHeight, 0, 0, 1, 1);
                 y += h;
             }
         }
@@ -123,10 +123,10 @@ public static class Overlay
             var (rx, ry, rw, rh) = rect.Value;
             float T = 3;
             // Four 3-pixel bars around the outside of the rect, none covering it.
-            Presenter.Quad(Presenter.White, rx - T, ry - T, rw + 2 * T, T, 960, 544, 0, 0, 1, 1, .9607843f, .2784314f, .5529412f);
-            Presenter.Quad(Presenter.White, rx - T, ry + rh, rw + 2 * T, T, 960, 544, 0, 0, 1, 1, .9607843f, .2784314f, .5529412f);
-            Presenter.Quad(Presenter.White, rx - T, ry, T, rh, 960, 544, 0, 0, 1, 1, .9607843f, .2784314f, .5529412f);
-            Presenter.Quad(Presenter.White, rx + rw, ry, T, rh, 960, 544, 0, 0, 1, 1, .9607843f, .2784314f, .5529412f);
+            Presenter.Quad(Presenter.White, rx - T, ry - T, rw + 2 * T, T, Platform.ScreenWidth, Platform.ScreenHeight, 0, 0, 1, 1, .9607843f, .2784314f, .5529412f);
+            Presenter.Quad(Presenter.White, rx - T, ry + rh, rw + 2 * T, T, Platform.ScreenWidth, Platform.ScreenHeight, 0, 0, 1, 1, .9607843f, .2784314f, .5529412f);
+            Presenter.Quad(Presenter.White, rx - T, ry, T, rh, Platform.ScreenWidth, Platform.ScreenHeight, 0, 0, 1, 1, .9607843f, .2784314f, .5529412f);
+            Presenter.Quad(Presenter.White, rx + rw, ry, T, rh, Platform.ScreenWidth, Platform.ScreenHeight, 0, 0, 1, 1, .9607843f, .2784314f, .5529412f);
         }
         gl.Disable(GLEnum.Blend);
     }

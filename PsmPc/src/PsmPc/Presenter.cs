@@ -132,7 +132,7 @@ internal static class Presenter
         gl.DrawArrays(GLEnum.TriangleStrip, 0, 4);
     }
 
-    public static int W = 960, H = 544;
+    public static int W = Platform.ScreenWidth, H = Platform.ScreenHeight;
     public static int X, Y;
 
     public static void Present()
@@ -142,7 +142,7 @@ internal static class Presenter
         Vector2D<int> fb = Platform.Window.FramebufferSize;
         // A minimised window can report 0; clamping keeps the divisions finite.
         int cw = Math.Max(1, fb.X), ch = Math.Max(1, fb.Y);
-        const int TW = 960, TH = 544;
+        const int TW = Platform.ScreenWidth, TH = Platform.ScreenHeight;
         float fit = Math.Min(cw / (float)TW, ch / (float)TH);
         float sw, sh;
         switch (o.Aspect)
@@ -154,11 +154,10 @@ internal static class Presenter
             default:
                 // The epsilon stops a fit like 1.99995 from flooring to 1; 1920x1080 has fit 1.985
                 // and gives 1x.
-                float ks = o.IntegerScaling ? Math.Max(1, (float)Math.Floor(fit + 1e-4f)) : fit;
-                float km = ks;
+                float scale = o.IntegerScaling ? Math.Max(1, (float)Math.Floor(fit + 1e-4f)) : fit;
                 // Below 1x the picture still shrinks to fit rather than overflowing.
-                if (o.IntegerScaling && km > fit) km = fit;
-                sw = TW * km; sh = TH * km; break;
+                if (o.IntegerScaling && scale > fit) scale = fit;
+                sw = TW * scale; sh = TH * scale; break;
         }
         W = (int)Math.Round(sw); H = (int)Math.Round(sh);
         X = (cw - W) / 2; Y = (ch - H) / 2;
@@ -176,13 +175,13 @@ internal static class Presenter
             gl.BindFramebuffer(GLEnum.ReadFramebuffer, Gfx.ScreenFbo);
             gl.BindFramebuffer(GLEnum.DrawFramebuffer, blurFbo);
             // Shrinks the picture to 96x54 with linear filtering, colour only.
-            gl.BlitFramebuffer(0, 0, TW, TH, 0, 0, BlurW, BlurH, 0x4000, GLEnum.Linear);
+            gl.BlitFramebuffer(0, 0, TW, TH, 0, 0, BlurW, BlurH, (uint)ClearBufferMask.ColorBufferBit, GLEnum.Linear);
         }
 
         gl.BindFramebuffer(GLEnum.Framebuffer, 0);
         gl.Viewport(0, 0, (uint)cw, (uint)ch);
         gl.ClearColor(0, 0, 0, 1);
-        gl.Clear((uint)ClearBufferMask.ColorBufferBit);
+        gl.Clear(ClearBufferMask.ColorBufferBit);
 
         if (W < cw || H < ch)
         {
@@ -223,7 +222,7 @@ internal static class Presenter
                 EnsurePrescale(k);
                 gl.BindFramebuffer(GLEnum.ReadFramebuffer, Gfx.ScreenFbo);
                 gl.BindFramebuffer(GLEnum.DrawFramebuffer, prescaleFbo);
-                gl.BlitFramebuffer(0, 0, TW, TH, 0, 0, TW * k, TH * k, 0x4000, GLEnum.Nearest);
+                gl.BlitFramebuffer(0, 0, TW, TH, 0, 0, TW * k, TH * k, (uint)ClearBufferMask.ColorBufferBit, GLEnum.Nearest);
                 // The blit rebound the framebuffers, so the window and viewport must be restored.
                 gl.BindFramebuffer(GLEnum.Framebuffer, 0);
                 gl.Viewport(0, 0, (uint)cw, (uint)ch);
@@ -242,7 +241,7 @@ internal static class Presenter
         if (prescaleK == k && prescaleFbo != 0) return;
         if (prescaleTex != 0) gl.DeleteTexture(prescaleTex);
         if (prescaleFbo == 0) prescaleFbo = gl.GenFramebuffer();
-        prescaleTex = MakeTexture(960 * k, 544 * k, null, true, false);
+        prescaleTex = MakeTexture(Platform.ScreenWidth * k, Platform.ScreenHeight * k, null, true, false);
         gl.BindFramebuffer(GLEnum.Framebuffer, prescaleFbo);
         gl.FramebufferTexture2D(GLEnum.Framebuffer, GLEnum.ColorAttachment0, GLEnum.Texture2D, prescaleTex, 0);
         prescaleK = k;

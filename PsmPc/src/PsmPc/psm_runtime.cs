@@ -99,7 +99,7 @@ public static class Platform
 		Rectangle<int> area = mon?.Bounds ?? new Rectangle<int>(0, 0, 1920, 1080);
 		// A zero or negative scale falls back to 1.5.
 		double scale = Options.WindowScale > 0 ? Options.WindowScale : 1.5;
-		var size = new Vector2D<int>((int)(960 * scale), (int)(544 * scale));
+		var size = new Vector2D<int>((int)(ScreenWidth * scale), (int)(ScreenHeight * scale));
 		// Scale 1.5 gives 1440x816, clamped to the monitor so the window never exceeds it.
 		size = new Vector2D<int>(Math.Min(size.X, area.Size.X), Math.Min(size.Y, area.Size.Y));
 

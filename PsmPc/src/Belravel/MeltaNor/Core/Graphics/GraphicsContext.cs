@@ -1,4 +1,5 @@
 using PsmPc;
+using Silk.NET.OpenGL;
 
 namespace Belravel.MeltaNor.Core.Graphics
 {
@@ -78,7 +79,8 @@ namespace Belravel.MeltaNor.Core.Graphics
         public void SetLineWidth(float width) { state.LineWidth = width; Apply(); }
 
         public void Clear(ClearMask mask = ClearMask.All) =>
-            Gfx.gl.Clear((uint)((mask.HasFlag(ClearMask.Color) ? 0x4000 : 0) | (mask.HasFlag(ClearMask.Depth) ? 0x100 : 0) | (mask.HasFlag(ClearMask.Stencil) ? 0x400 : 0)));
+            Gfx.gl.Clear((mask.HasFlag(ClearMask.Color) ? ClearBufferMask.ColorBufferBit : 0) | (mask.HasFlag(ClearMask.Depth) ? ClearBufferMask.DepthBufferBit : 0)
+                | (mask.HasFlag(ClearMask.Stencil) ? ClearBufferMask.StencilBufferBit : 0));
 
         public void DrawArrays(DrawMode mode, int first, int count) => Gfx.Draw(mode, first, count);
         public void DrawArraysInstanced(DrawMode mode, int first, int count, int instFirst, int instCount) =>
