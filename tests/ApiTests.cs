@@ -92,7 +92,7 @@ public class ApiTests
         using var bad = new Bgm(TestWindow.File("bad.mp3", new byte[1 << 20]));
         using var badPlayer = bad.CreatePlayer();
         badPlayer.Play();
-        var decode = badPlayer.P.Clip!.Pending!;
+        var decode = badPlayer.Player.Clip!.Pending!;
         Assert.ThrowsAny<AggregateException>(() => decode.Wait(5000));
         int thrown = 0;
         for (int i = 0; i < 10; i++)
@@ -105,7 +105,7 @@ public class ApiTests
         Assert.Equal(SoundStatus.Playing, sp.Status);
         // A changed effect gain reaches the playing sound at once.
         LauncherAudio.Configure(1, 1, 0.25f, LauncherAudio.Devices()[0]);
-        Silk.NET.OpenAL.AL.GetApi(true).GetSourceProperty(sp.P.Source, Silk.NET.OpenAL.SourceFloat.Gain, out float gain);
+        Silk.NET.OpenAL.AL.GetApi(true).GetSourceProperty(sp.Player.Source, Silk.NET.OpenAL.SourceFloat.Gain, out float gain);
         Assert.Equal(0.25f, gain);
         LauncherAudio.Configure(1, 1, 1, "default");
     }

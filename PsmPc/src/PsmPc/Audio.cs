@@ -280,7 +280,7 @@ public static class Audio
         }
     }
 
-    internal static Player? P(int h) => Players.Get(h);
+    internal static Player? GetPlayer(int h) => Players.Get(h);
 
     private static void ApplyProps(Player p)
     {
@@ -372,7 +372,7 @@ public static class Audio
         if (al != null && p.Source != 0) al.SetSourceProperty(p.Source, SourceFloat.SecOffset, (float)seconds);
     }
 
-    /// <summary>Start any player whose PlaySound waited on a background decode - call once a frame.</summary>
+    /// <summary>Start any player whose Play waited on a background decode - call once a frame.</summary>
     public static void Update()
     {
         // Resolve and StartLocked only run for players still flagged PlayPending. A player whose decode
@@ -400,15 +400,15 @@ public static class LauncherAudio
 
     public static void Play(int player, float volume = 1, bool loop = false)
     {
-        var p = Audio.P(player); if (p == null) return;
+        var p = Audio.GetPlayer(player); if (p == null) return;
         p.Volume = volume; p.Loop = loop;
         Audio.Play(p);
     }
-    public static void Stop(int player) { var p = Audio.P(player); if (p != null) Audio.Stop(p); }
+    public static void Stop(int player) { var p = Audio.GetPlayer(player); if (p != null) Audio.Stop(p); }
     /// <summary>
     /// Counts as playing while still waiting on its decode.
     /// </summary>
-    public static bool IsPlaying(int player) { var p = Audio.P(player); return p != null && (p.PlayPending || Audio.IsPlaying(p)); }
+    public static bool IsPlaying(int player) { var p = Audio.GetPlayer(player); return p != null && (p.PlayPending || Audio.IsPlaying(p)); }
     public static void Update() => Audio.Update();
 
     /// <summary>Master / BGM / SE gains plus device selection, from the launcher's sliders. Only a changed device

@@ -531,7 +531,7 @@ internal static class Gfx
                 attr++;
             }
         }
-        // Attributes the vertex declaration doesn't feed get the CgProgram's
+        // Attributes the vertex declaration doesn't feed get the ShaderProgram's
         // const value, or (0, 0, 0, 1).
         for (int i = 0; i < sh.Attributes.Count; i++)
         {
@@ -821,7 +821,7 @@ internal static class Gfx
                 or GLEnum.Sampler2D
                 or GLEnum.SamplerCube;
 
-    // CgProgram's *ToProgramIndexed/Uniform setters call these; values are
+    // ShaderProgram's uniform setters call these; values are
     // stored and uploaded on the next draw.
     public static void SetUniform(
         int handle,

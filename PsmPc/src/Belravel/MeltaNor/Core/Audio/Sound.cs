@@ -24,16 +24,16 @@ namespace Belravel.MeltaNor.Core.Audio
     public abstract class AudioPlayer : IDisposable
     {
         internal int Handle;
-        internal Player P => PsmPc.Audio.P(Handle)!;
+        internal Player Player => PsmPc.Audio.GetPlayer(Handle)!;
         internal AudioPlayer(int handle) => Handle = handle;
 
         /// <summary>Sets one of the player's properties and applies them all.</summary>
-        internal void Set(Action<Player> set) { set(P); PsmPc.Audio.SetProps(P); }
+        internal void Set(Action<Player> set) { set(Player); PsmPc.Audio.SetProps(Player); }
 
-        public void Play() => PsmPc.Audio.Play(P);
-        public void Stop() => PsmPc.Audio.Stop(P);
-        public float Volume { get => P.Volume; set => Set(p => p.Volume = value); }
-        public bool Loop { get => P.Loop; set => Set(p => p.Loop = value); }
+        public void Play() => PsmPc.Audio.Play(Player);
+        public void Stop() => PsmPc.Audio.Stop(Player);
+        public float Volume { get => Player.Volume; set => Set(p => p.Volume = value); }
+        public bool Loop { get => Player.Loop; set => Set(p => p.Loop = value); }
         public void Dispose() { PsmPc.Audio.ReleasePlayer(Handle); Handle = 0; }
     }
 
@@ -41,20 +41,20 @@ namespace Belravel.MeltaNor.Core.Audio
     {
         internal SoundPlayer(int handle) : base(handle) { }
         /// <summary>-1 left to 1 right.</summary>
-        public float Pan { get => P.Pan; set => Set(p => p.Pan = value); }
-        public float PlaybackRate { get => P.Rate; set => Set(p => p.Rate = value); }
-        public SoundStatus Status => PsmPc.Audio.IsPlaying(P) ? SoundStatus.Playing : SoundStatus.Stopped;
+        public float Pan { get => Player.Pan; set => Set(p => p.Pan = value); }
+        public float PlaybackRate { get => Player.Rate; set => Set(p => p.Rate = value); }
+        public SoundStatus Status => PsmPc.Audio.IsPlaying(Player) ? SoundStatus.Playing : SoundStatus.Stopped;
     }
 
     public class BgmPlayer : AudioPlayer
     {
         internal BgmPlayer(int handle) : base(handle) { }
-        public void Pause() => PsmPc.Audio.Pause(P);
-        public void Resume() => PsmPc.Audio.Resume(P);
+        public void Pause() => PsmPc.Audio.Pause(Player);
+        public void Resume() => PsmPc.Audio.Resume(Player);
         /// <summary>Seconds into the music.</summary>
-        public double Time { get => PsmPc.Audio.Position(P); set => PsmPc.Audio.Seek(P, value); }
+        public double Time { get => PsmPc.Audio.Position(Player); set => PsmPc.Audio.Seek(Player, value); }
         /// <summary>Playing while it waits on its decode too.</summary>
-        public BgmStatus Status => P.Paused ? BgmStatus.Paused
-            : P.PlayPending || PsmPc.Audio.IsPlaying(P) ? BgmStatus.Playing : BgmStatus.Stopped;
+        public BgmStatus Status => Player.Paused ? BgmStatus.Paused
+            : Player.PlayPending || PsmPc.Audio.IsPlaying(Player) ? BgmStatus.Playing : BgmStatus.Stopped;
     }
 }
