@@ -39,9 +39,8 @@ public static class Overlay
         if (cache.Count > 64) { foreach (var e in cache.Values) Platform.GL.DeleteTexture(e.tex); cache.Clear(); }
         // Tex 0 is returned without a font, and Draw skips that line.
         var f = Font(); if (f == null) return default;
-        float adv = f.TextWidth(s);
         // 2 pixels each side leave room for the 1-pixel outline.
-        int w = (int)Math.Ceiling(adv) + 4, h = f.Ascent + f.Descent + 4;
+        int w = (int)Math.Ceiling(f.TextWidth(s)) + 4, h = f.Ascent + f.Descent + 4;
         var img = new ImageObj { W = w, H = h, Mode = CoreImaging.ImageMode.Rgba, Pixels = new byte[w * h * 4] };
         // Black at the 8 neighbouring offsets, then white on top, makes the outline.
         for (int oy = -1; oy <= 1; oy++)
